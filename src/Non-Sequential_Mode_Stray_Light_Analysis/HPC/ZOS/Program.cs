@@ -202,11 +202,11 @@ namespace ZOSApplication1
         }
       }
 
+      UseACIS = taskData.UseACIS;
       if (jobType != JobTypes.None)
         if (!GlobalInit(lang, HPCUtilities.GetOutputFolder(jobId)))
           throw new Exception("Failed to connect to OpticStudio!");
 
-      UseACIS = taskData.UseACIS;
       switch (jobType)
       {
         case JobTypes.Global:
