@@ -1,5 +1,3 @@
-#region
-
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,8 +16,6 @@ using ZOSAPI.Tools.Optimization;
 using ZOSAPI.Tools.RayTrace;
 using ZOSAPI.Tools.Tolerancing;
 using ZOSAPI_NetHelper;
-
-#endregion
 
 namespace ZOSApplication1
 {
