@@ -229,7 +229,7 @@ namespace ZOSApplication1
               outFile);
           break;
         case JobTypes.None:
-          RunPrime1(jobId, taskData.TaskNumber, taskData.NumberToFactor, outFile);
+          RunPrime(jobId, taskData.TaskNumber, taskData.NumberToFactor, outFile);
           break;
         default:
           throw new NotImplementedException(jobType.ToString());
@@ -538,7 +538,7 @@ namespace ZOSApplication1
       }
     }
 
-    public static void RunPrime1(string jobId, int taskNumber, int numberToFactor, string outFile)
+    public static void RunPrime(string jobId, int taskNumber, int numberToFactor, string outFile)
     {
       List<int> factors = null;
       // CPU Heated 1st core more cooled / idle
