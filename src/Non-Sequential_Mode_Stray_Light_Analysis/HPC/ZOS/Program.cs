@@ -705,11 +705,11 @@ namespace ZOSApplication1
           break;
       }
 
-      var acisResult = UseACIS ? "Enable_ACIS" : "Disable_ACIS";
-      var resp = app != null ? app.RunCommand(acisResult) : null;
+      var acisCommand = UseACIS ? "Enable_ACIS" : "Disable_ACIS";
+      var resp = app.RunCommand(acisCommand);
       if (resp != UseACIS.ToString())
       {
-        Console.Error.WriteLine(string.Format("Failed to configure ACIS! ({0}:{1})", acisResult, resp));
+        Console.Error.WriteLine(string.Format("Failed to configure ACIS! ({0}:{1})", acisCommand, resp));
         return null;
       }
 
