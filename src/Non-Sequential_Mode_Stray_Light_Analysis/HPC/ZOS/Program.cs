@@ -404,7 +404,6 @@ namespace ZOSApplication1
           }
           else
           {
-            objType = objRow.Type;
             if (objType == ObjectType.DetectorColor ||
                  objType == ObjectType.DetectorPolar ||
                  objType == ObjectType.DetectorRectangle ||
@@ -435,7 +434,6 @@ namespace ZOSApplication1
         var detectors = new List<string>();
         foreach (var detRow in detectorRows)
         {
-          var detObj = oss.NCE.GetObjectAt(detRow);
           var detFile = string.Format("det_{0}.dat", detRow);
           detFile = Path.Combine(taskDir, detFile);
 
