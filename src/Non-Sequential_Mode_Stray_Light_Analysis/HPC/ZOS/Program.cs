@@ -632,9 +632,6 @@ namespace ZOSApplication1
       return string.Empty;
     }
 
-    /// <summary>
-    ///   Modified initialization logic.
-    /// </summary>
     public static bool InitZOS(HPCLang lang, string outFolder)
     {
       if (ZOSApp != null)
